@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             _ => key,
         };
         // A key the theme lacks, or a resource that is not a brush, gives the neutral grey.
-        return TryFindResource(name, ActualThemeVariant, out var value)
+        return this.TryFindResource(name, ActualThemeVariant, out var value)
             && value is IBrush brush ? brush : NeutralBrush;
     }
 

@@ -166,14 +166,14 @@ public static class Log
     public static void Error(HbEnvironment? environment, string message) => Write(LogLevel.Error, Tag(environment), message);
 
     /// <summary>
-    /// The stack trace is written only when full is set, one frame per line, indented under the
-    /// summary.
+    /// The stack trace is written only when interruption is set, one frame per line, indented
+    /// under the summary.
     /// </summary>
-    public static void Exception(HbEnvironment? environment, string context, Exception error, bool full = false)
+    public static void Exception(HbEnvironment? environment, string context, Exception error, bool interruption = false)
     {
         var tag = Tag(environment);
         Write(LogLevel.Error, tag, context + ": " + Describe(error));
-        if (!full || error.StackTrace is not { Length: > 0 } trace)
+        if (!interruption || error.StackTrace is not { Length: > 0 } trace)
             return;
         foreach (var raw in trace.Split('\n'))
         {

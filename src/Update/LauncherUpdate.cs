@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Milerex.Launcher.Api;
 using Milerex.Launcher.Logging;
-using Milerex.Launcher.Models;
 
 namespace Milerex.Launcher.Update;
 
@@ -163,6 +162,11 @@ public static class LauncherUpdate
                 TryDelete(staged);
                 return false;
             }
+
+            // Outside Windows only a file marked executable starts: the download takes the running
+            // launcher's mode.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(staged, File.GetUnixFileMode(current));
 
             // A file left by an earlier self-update is cleared before reusing the slot,
             // so a retry is not refused just because last time did not finish tidying up.
