@@ -46,7 +46,7 @@ public sealed class HwaArchiveTests : IDisposable
         => Assert.Equal(new[] { "data.hwa" }, Directory.GetFiles(Path.GetDirectoryName(ArchivePath)!).Select(Path.GetFileName));
 
     [Fact]
-    public void Commit_into_a_missing_archive_creates_it_and_reads_back()
+    public void CommitIntoAMissingArchiveCreatesItAndReadsBack()
     {
         var a = Stage("maps/a.map", "first");
         var b = Stage("b.txt", "second entry");
@@ -67,7 +67,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void Adding_only_appends_and_keeps_the_old_entries()
+    public void AddingOnlyAppendsAndKeepsTheOldEntries()
     {
         var a = Stage("a", "old");
         var b = Stage("b", "new");
@@ -83,7 +83,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void Replacing_or_dropping_writes_a_fresh_archive()
+    public void ReplacingOrDroppingWritesAFreshArchive()
     {
         Commit(Wanted("a", "b"), Stage("a", "one"), Stage("b", "two"));
         var replaced = Stage("a", "one, replaced");
@@ -98,7 +98,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void Names_are_matched_ignoring_case()
+    public void NamesAreMatchedIgnoringCase()
     {
         Commit(Wanted("Data/Map.bin"), Stage("Data/Map.bin", "v1"));
         var upper = Stage("DATA/MAP.BIN", "v2");
@@ -112,7 +112,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void Unreadable_files_give_a_reason_and_missing_ones_do_not()
+    public void UnreadableFilesGiveAReasonAndMissingOnesDoNot()
     {
         Assert.Null(HwaArchive.TryOpen(ArchivePath, out var missing));
         Assert.Null(missing);
@@ -131,7 +131,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void A_cancelled_append_leaves_the_old_archive_as_it_was()
+    public void ACancelledAppendLeavesTheOldArchiveAsItWas()
     {
         var a = Stage("a", "kept");
         Commit(Wanted("a"), a);
@@ -146,7 +146,7 @@ public sealed class HwaArchiveTests : IDisposable
     }
 
     [Fact]
-    public void A_failed_rewrite_leaves_the_old_archive_and_no_temp_file()
+    public void AFailedRewriteLeavesTheOldArchiveAndNoTempFile()
     {
         var a = Stage("a", "kept");
         Commit(Wanted("a", "b"), a, Stage("b", "dropped"));
