@@ -35,18 +35,13 @@ internal static class LauncherSettings
     /// <summary>Saves the launcher's language, write-then-rename as the install record is written.</summary>
     public static void SaveLanguage(string code)
     {
-        var path = InstallPaths.Settings;
-        var temp = path + InstallRecord.TempSuffix;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(temp, JsonSerializer.Serialize(new Saved { Language = code }) + "\n");
-            File.Move(temp, path, overwrite: true);
+            InstallRecord.WriteReplacing(InstallPaths.Settings, JsonSerializer.Serialize(new Saved { Language = code }) + "\n");
         }
         catch (Exception ex)
         {
             Log.Warn("could not save the launcher settings: " + ex.GetType().Name);
-            try { File.Delete(temp); } catch (Exception) { }
         }
     }
 

@@ -210,21 +210,37 @@ public sealed class InstallRecord
     /// <summary>Writes the record to <paramref name="path"/>, logging a failure.</summary>
     public void SaveTo(string path)
     {
-        string temp = path + TempSuffix;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // Write-then-rename: a crash mid-write must never leave a half-written record.
-            File.WriteAllText(temp, JsonSerializer.Serialize(this, Options) + "\n");
-            // Overwriting rename replaces the old record in one step.
-            File.Move(temp, path, overwrite: true);
+            WriteReplacing(path, JsonSerializer.Serialize(this, Options) + "\n");
         }
         catch (Exception exception)
         {
             Log.Warn($"could not write the install record to {path}: {exception.GetType().Name}");
-            // A leftover temp file is cleaned up; failure to do so is ignored since the main
-            // failure is already logged.
+        }
+    }
+
+    /// <summary>
+    /// Writes <paramref name="contents"/> to <paramref name="path"/> through a temp file beside it.
+    /// Throws on failure, leaving no temp file.
+    /// </summary>
+    internal static void WriteReplacing(string path, string contents)
+    {
+        string temp = path + TempSuffix;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // Write-then-rename: a crash mid-write must never leave a half-written file.
+            File.WriteAllText(temp, contents);
+            // Overwriting rename replaces the old file in one step.
+            File.Move(temp, path, overwrite: true);
+        }
+        catch (Exception)
+        {
+            // A leftover temp file is cleaned up; failure to do so is ignored since the caller
+            // hears of the main failure.
             try { File.Delete(temp); } catch (Exception) { }
+            throw;
         }
     }
 
