@@ -90,7 +90,8 @@ internal static class Markdown
         // Group 1 is the label of an inline link or image and group 2 the label of a reference
         // link. Every other alternative is a marker with no captured group, so the match is
         // deleted.
-        var stripped = PlainStrip.Replace(markdown, match =>
+        // A badge image inside a link label is its alt text first, so the link keeps it as its label.
+        var stripped = PlainStrip.Replace(LabelImage.Replace(markdown, "$1"), match =>
             match.Groups[1].Success ? match.Groups[1].Value :
             match.Groups[2].Success ? match.Groups[2].Value : string.Empty);
         // Splitting on a null separator array splits on every whitespace character, and removing
@@ -646,13 +647,39 @@ internal static class Markdown
             // The deepest levels are labels, not sections, so they get the surface's caption treatment
             // rather than the body grey the preview card uses for its own small text.
             heading.LetterSpacing = 0.8;
-            // Upper-casing happens before inline parsing, so link labels and code chips in a deep
-            // heading are upper-cased too, and so are link URLs.
-            text = text.ToUpperInvariant();
         }
 
         Inline(text, heading.Inlines, palette, refs);
+        if (level >= 4)
+        {
+            // Upper-casing happens after inline parsing, so link labels and code chips in a deep
+            // heading are upper-cased too, while link URLs stay as written.
+            UpperCase(heading.Inlines);
+        }
+
         return heading;
+    }
+
+    private static void UpperCase(InlineCollection inlines)
+    {
+        foreach (var inline in inlines)
+        {
+            switch (inline)
+            {
+                case Run run:
+                    run.Text = run.Text?.ToUpperInvariant();
+                    break;
+                case Span span:
+                    UpperCase(span.Inlines);
+                    break;
+                case InlineUIContainer { Child: TextBlock link }:
+                    link.Text = link.Text?.ToUpperInvariant();
+                    break;
+                case InlineUIContainer { Child: Border { Child: TextBlock chip } }:
+                    chip.Text = chip.Text?.ToUpperInvariant();
+                    break;
+            }
+        }
     }
 
     private static Control CodeSlab(CodeBlock code, Palette palette)
@@ -1023,9 +1050,26 @@ internal static class Markdown
                     continue;
                 }
 
+                // A run followed by whitespace, as in "2 * 3", or an underscore run inside a word, as
+                // in "max_player_count", opens nothing and stays literal text, whole.
+                if (i + runLength >= text.Length || char.IsWhiteSpace(text[i + runLength])
+                    || text[i] == '_' && i > 0 && char.IsLetterOrDigit(text[i - 1]))
+                {
+                    buffer.Append(text, i, runLength);
+                    i += runLength;
+                    continue;
+                }
+
                 // The closer is searched with the same character and strength, starting after the
-                // whole opening run. For "***a***" this finds "**" at offset 4.
-                var close = text.IndexOf(new string(text[i], strength), i + runLength, System.StringComparison.Ordinal);
+                // whole opening run. For "***a***" this finds "**" at offset 4. A closer after
+                // whitespace, or an underscore closer followed by a letter or digit, is skipped.
+                var delimiter = new string(text[i], strength);
+                var close = text.IndexOf(delimiter, i + runLength, System.StringComparison.Ordinal);
+                while (close > 0 && (char.IsWhiteSpace(text[close - 1]) || text[i] == '_'
+                    && close + strength < text.Length && char.IsLetterOrDigit(text[close + strength])))
+                {
+                    close = text.IndexOf(delimiter, close + 1, System.StringComparison.Ordinal);
+                }
                 if (close > i + runLength - 1 && close > 0)
                 {
                     // inner starts after strength characters, so extra opening characters in a
@@ -1169,11 +1213,11 @@ internal static class Markdown
             return;
         }
 
-        // The label is set as plain text, so Markdown inside an accepted link label, including
-        // badge images, shows literally.
+        // The label is set as plain text, so Markdown inside an accepted link label shows
+        // literally, except a badge image, which shows as its alt text.
         var text = new TextBlock
         {
-            Text = label,
+            Text = LabelImage.Replace(label, "$1"),
             FontSize = 12,
             Foreground = palette.Accent,
             TextDecorations = TextDecorations.Underline,
@@ -1256,16 +1300,20 @@ internal static class Markdown
 
     /// <summary>
     /// The Markdown syntax that plain text drops: links and images keep only their label, while heading,
-    /// quote and list markers and the emphasis and code characters go.
+    /// quote and list markers and the emphasis and code characters go, except an underscore inside a
+    /// word and an asterisk between spaces, which are text.
     /// </summary>
     private static readonly Regex PlainStrip = new(
-        @"!?\[([^\]]*)\]\([^)]*\)|!?\[([^\]]*)\]\[[^\]]*\]|^ {0,3}#{1,6}\s+|^ {0,3}>\s?|^ {0,3}[-*+]\s+|^ {0,3}\d{1,9}[.)]\s+|[*_~`]",
+        @"!?\[([^\]]*)\]\([^)]*\)|!?\[([^\]]*)\]\[[^\]]*\]|^ {0,3}#{1,6}\s+|^ {0,3}>\s?|^ {0,3}[-*+]\s+|^ {0,3}\d{1,9}[.)]\s+|[~`]|\*(?!\s)|(?<!\s)\*|(?<![\p{L}\p{N}])_|_(?![\p{L}\p{N}])",
         RegexOptions.Multiline | RegexOptions.Compiled);
 
+    /// <summary>An image inside a link label, <c>![alt](url)</c> or <c>![alt][id]</c>; group 1 is its alt text.</summary>
+    private static readonly Regex LabelImage = new(@"!\[([^\]]*)\](?:\([^)]*\)|\[[^\]]*\])", RegexOptions.Compiled);
+
     /// <summary>
-    /// Closing hashes at the end of the line are allowed and left out of the heading text.
+    /// Closing hashes at the end of the line, after a space, are allowed and left out of the heading text.
     /// </summary>
-    private static readonly Regex AtxHeading = new(@"^ {0,3}(#{1,6})(?:\s+(.*?))?\s*#*\s*$", RegexOptions.Compiled);
+    private static readonly Regex AtxHeading = new(@"^ {0,3}(#{1,6})(?:\s+(.*?))??(?:\s+#+)?\s*$", RegexOptions.Compiled);
 
     private static readonly Regex SetextRule = new(@"^ {0,3}(=+|-+)\s*$", RegexOptions.Compiled);
 

@@ -83,12 +83,16 @@ public class MarkdownTests
         Assert.True(Markdown.RenderLine("## Heading ##", Palette).IsHeading);
         Assert.False(Markdown.RenderLine("    # not a heading", Palette).IsHeading);
         Assert.Equal("unclosed `tick and * star", Text(((TextBlock)Markdown.RenderLine("unclosed `tick and * star", Palette).Line).Inlines!));
+        var literal = ((TextBlock)Markdown.RenderLine("Set max_player_count to 2 * 3 * 4", Palette).Line).Inlines!;
+        Assert.Equal("Set max_player_count to 2 * 3 * 4", Text(literal));
+        Assert.All(literal, inline => Assert.IsType<Run>(inline));
     }
 
     [Fact]
     public void PlainTextDropsTheMarkup()
     {
         Assert.Equal("Title bold link item quoted x", Markdown.ToPlainText("# Title\n**bold** [link](https://a.example)\n- item\n> quoted\n`x`"));
+        Assert.Equal("max_player_count is 2 * 3", Markdown.ToPlainText("*max_player_count* is 2 * 3"));
         Assert.Equal("", Markdown.ToPlainText("  \n "));
         Assert.Equal("a  -  b", PostContent.Summary(new ContentEntry { Items = ["# a", "- b"] }));
     }
