@@ -69,12 +69,14 @@ public sealed class InstallRecord
         // Load and save share one gate so another writer's change between them is not lost.
         lock (RecordGate)
         {
-            InstallRecord record = Load();
+            // Written back where it was read, so the next load sees the change.
+            string path = InstallPaths.FindRecordIn(InstallPaths.Root);
+            InstallRecord record = LoadFrom(path);
             record.DisplayChosen = displayChosen;
             record.Windowed = windowed;
             record.DoubleSize = doubleSize;
             record.LockMouse = lockMouse;
-            record.Save();
+            record.SaveTo(path);
         }
     }
 
@@ -87,11 +89,12 @@ public sealed class InstallRecord
     {
         lock (RecordGate)
         {
-            // Load picks whichever record is current, but Save always writes the launcher folder's
-            // copy.
-            InstallRecord record = Load();
+            // Written back to whichever record is current, where Load reads it: an old record
+            // that still counts keeps counting until it is moved.
+            string path = InstallPaths.FindRecordIn(InstallPaths.Root);
+            InstallRecord record = LoadFrom(path);
             record.SetVersion(environmentId, version, loose);
-            record.Save();
+            record.SaveTo(path);
         }
     }
 

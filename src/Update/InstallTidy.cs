@@ -76,8 +76,8 @@ internal static class InstallTidy
             // staging stay too.
             if (!InstallRecord.MoveToLauncherFolder())
                 return;
-            // The temp file is an old write's leaving - the record is never
-            // written to the root now.
+            // The temp file is an interrupted write's leaving - once moved, the
+            // record is never written to the root.
             TryDelete(InstallPaths.LegacyInstallRecord + InstallRecord.TempSuffix);
             bool movedAnything = recordWasThereFirst;
             movedAnything |= MoveSettings();

@@ -73,11 +73,11 @@ public sealed record LauncherRelease
         if (Schema != CurrentSchema)
             return false;
         // The core must parse with no prerelease tag and carry release-only form; a full release,
-        // when present, must share that core, e.g. "1.0.1" with "1.0.1+6".
+        // when present, must share that core with no prerelease tag either, e.g. "1.0.1" with "1.0.1+6".
         return ReleaseVersion.TryParse(Version) is { Prerelease: "" } parsedVersion &&
                parsedVersion.IsReleaseOnly &&
                (Release.Length == 0 ||
-                ReleaseVersion.TryParse(Release) is { } releaseVersion &&
+                ReleaseVersion.TryParse(Release) is { Prerelease: "" } releaseVersion &&
                 releaseVersion.Core == parsedVersion.Core) &&
                File.Length > 0 && Size > 0 && Sha256.Length == 64;
     }

@@ -205,5 +205,10 @@ public class RulesTests
         Assert.Equal("noupd -ip=127.0.0.1", Arguments(installedHere: false));
         InstallRecord.RecordOptions(displayChosen: true, windowed: false, doubleSize: true, lockMouse: true);
         Assert.Equal("noupd -ip=127.0.0.1 -display Fullscreen", Arguments(installedHere: true));
+
+        // An old record at the root without an install time still counts, and keeps what is recorded.
+        File.WriteAllText(root.File(InstallPaths.InstallRecordFileName), "{}");
+        InstallRecord.RecordOptions(displayChosen: true, windowed: true, doubleSize: false, lockMouse: false);
+        Assert.Equal("noupd -ip=127.0.0.1 window", Arguments(installedHere: true));
     }
 }
