@@ -248,8 +248,9 @@ public partial class MainWindow
                 HideInstall();
                 break;
             default:
-                // Returns without marking the key handled, so the text box still receives it.
-                UpdateInstallSubfolder();
+                // Returns without marking the key handled, so the text box still receives it; the
+                // shown folder is updated once the text box has taken the key.
+                Dispatcher.UIThread.Post(UpdateInstallSubfolder, DispatcherPriority.Background);
                 return;
         }
         e.Handled = true;

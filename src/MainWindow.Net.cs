@@ -231,14 +231,14 @@ public partial class MainWindow
             var rate = "";
             // The estimate appears only for the bare "Downloading" status, after the split, and
             // once a rate above 1 byte a second exists.
-            if (_rateBps > 1 && status == "Downloading")
+            if (state.RateBps > 1 && status == "Downloading")
             {
                 // Rounded up, so with 5 MB left at 2 MB a second this shows 3 s, not 2.
-                var seconds = (int)Math.Ceiling((state.Progress.Total - state.Progress.Done) / _rateBps);
+                var seconds = (int)Math.Ceiling((state.Progress.Total - state.Progress.Done) / state.RateBps);
                 var eta = seconds >= 60
                     ? Strings.F("eta_min", seconds / 60, seconds % 60)
                     : Strings.F("eta_s", seconds);
-                rate = Strings.F("rate_left", Sizes.Format((long)_rateBps), eta);
+                rate = Strings.F("rate_left", Sizes.Format((long)state.RateBps), eta);
             }
             PatchRate.Text = rate;
         }
@@ -251,15 +251,6 @@ public partial class MainWindow
         }
     }
 
-    // Smoothed download rate for the progress display. Resets whenever the stream restarts, so a
-    // resumed download's first sample does not average against a previous attempt.
-    private DateTime _rateAt;
-    /// <summary>
-    /// One rate is shared by all environments; only the current one shows it.
-    /// </summary>
-    private long _rateDone;
-    private double _rateBps;
-
     /// <summary>
     /// Progress may arrive from any thread; the update is posted to the UI thread.
     /// </summary>
@@ -271,29 +262,29 @@ public partial class MainWindow
             var now = DateTime.UtcNow;
             if (progress.Message.StartsWith("Downloading", StringComparison.Ordinal) && progress.Total > 0)
             {
-                var elapsed = (now - _rateAt).TotalSeconds;
+                var elapsed = (now - state.RateAt).TotalSeconds;
                 // A first sample, or progress going backwards after a restart, resets the baseline
                 // rather than giving a negative rate.
-                if (_rateAt == default || progress.Done < _rateDone)
+                if (state.RateAt == default || progress.Done < state.RateDone)
                 {
-                    _rateAt = now;
-                    _rateDone = progress.Done;
-                    _rateBps = 0;
+                    state.RateAt = now;
+                    state.RateDone = progress.Done;
+                    state.RateBps = 0;
                 }
                 else if (elapsed >= 0.25)
                 {
-                    var sample = (progress.Done - _rateDone) / elapsed;
+                    var sample = (progress.Done - state.RateDone) / elapsed;
                     // Exponential smoothing: 80% old rate and 20% new, so at 1 MB/s a sample of 2
                     // MB/s moves the shown rate to 1.2 MB/s.
-                    _rateBps = _rateBps <= 0 ? sample : _rateBps * 0.8 + sample * 0.2;
-                    _rateAt = now;
-                    _rateDone = progress.Done;
+                    state.RateBps = state.RateBps <= 0 ? sample : state.RateBps * 0.8 + sample * 0.2;
+                    state.RateAt = now;
+                    state.RateDone = progress.Done;
                 }
             }
             else
             {
-                _rateAt = default;
-                _rateBps = 0;
+                state.RateAt = default;
+                state.RateBps = 0;
             }
 
             state.Progress = progress;

@@ -334,7 +334,9 @@ public partial class MainWindow : Window
             }
             if (feed is null)
             {
-                ShowLoadFailed(PatchFeedList);
+                // Nothing published: the welcome message, as the first load paints it, unless a
+                // feed is already shown.
+                if (IsPlaceholderOnly(PatchFeedList)) PopulateFeedSection();
                 return;
             }
             _rawPatchFeed = feed;
@@ -626,13 +628,18 @@ public partial class MainWindow : Window
     {
         if (_rawPatchFeed is null)
         {
-            // Nothing fetched yet: a failure message shown earlier is redrawn in the new language.
+            // Nothing fetched yet: a failure message shown earlier is redrawn in the new language,
+            // and so is the welcome message of a read that found no feed.
             if (PatchFeedList.Children.Count > 0
                 && IsPlaceholderOnly(PatchFeedList)
                 && PatchFeedList.Children[0] is TextBlock)
             {
                 PatchFeedList.Children.Clear();
                 ShowLoadFailed(PatchFeedList);
+            }
+            else if (!IsPlaceholderOnly(PatchFeedList))
+            {
+                PopulateFeedSection();
             }
             return;
         }
@@ -701,6 +708,11 @@ public partial class MainWindow : Window
         public bool Error;
         public string Status = "";
         public string LatestVersion = "";
+        // Smoothed download rate for the progress display. Resets whenever the stream restarts, so a
+        // resumed download's first sample does not average against a previous attempt.
+        public DateTime RateAt;
+        public long RateDone;
+        public double RateBps;
     }
 
     private enum BandMode
