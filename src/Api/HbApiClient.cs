@@ -277,7 +277,7 @@ public sealed class HbApiClient : IDisposable
                 Logging.Log.Warn(Environment, $"launcher release unavailable: HTTP {(int)response.StatusCode}");
                 // 4xx is conclusive and stays on the primary's answer; 5xx is not and moves to the
                 // mirror.
-                return (null, (int)response.StatusCode < 500);
+                return (null, response.StatusCode < HttpStatusCode.InternalServerError);
             }
             // A JSON body of null yields a null release that still counts as conclusive.
             return (await response.Content.ReadFromJsonAsync<LauncherRelease>(JsonOptions, token), true);

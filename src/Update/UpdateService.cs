@@ -112,8 +112,8 @@ namespace Milerex.Launcher.Update
         private static string? Validate(PatchManifest manifest, HbEnvironment environment)
         {
             if (manifest is null) return "empty response";
-            if (manifest.Schema != 1)
-                return $"schema {manifest.Schema}, this launcher understands 1";
+            if (manifest.Schema != PatchManifest.CurrentSchema)
+                return $"schema {manifest.Schema}, this launcher understands {PatchManifest.CurrentSchema}";
             if (string.IsNullOrWhiteSpace(manifest.Version)) return "no version";
             var releaseVersion = ReleaseVersion.TryParse(manifest.Version);
             if (releaseVersion is null)
