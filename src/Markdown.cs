@@ -56,10 +56,10 @@ internal static class Markdown
     public static (bool IsHeading, Control Line) RenderLine(string line, Palette palette)
     {
         var refs = new Dictionary<string, LinkRef>(System.StringComparer.OrdinalIgnoreCase);
-        var trimmed = line ?? string.Empty;
+        var text = line ?? string.Empty;
         // The line is not trimmed first, so a heading marker indented by more than three spaces is
         // not a heading and renders as body text.
-        var heading = AtxHeading.Match(trimmed);
+        var heading = AtxHeading.Match(text);
         if (heading.Success)
         {
             // Levels shift down by HeadingOffset and cap at 6, so "# x" renders as level 2 and
@@ -71,7 +71,7 @@ internal static class Markdown
         }
 
         var body = BodyText(palette);
-        Inline(trimmed, body.Inlines, palette, refs);
+        Inline(text, body.Inlines, palette, refs);
         return (false, body);
     }
 

@@ -170,12 +170,12 @@ public sealed class ReleaseVersion : IComparable<ReleaseVersion>
             else
             {
                 var channelPart = identityPart[..partsMarker];
-                var shaPart = identityPart[(partsMarker + 1)..];
+                var lowPart = identityPart[(partsMarker + 1)..];
 
                 // Optional build channel before the last dot (e.g. "nightly.84"),
                 // then the numeric build.
                 var dot = channelPart.LastIndexOf('.');
-                var buildPart = dot < 0 ? channelPart : channelPart[(dot + 1)..];
+                var highPart = dot < 0 ? channelPart : channelPart[(dot + 1)..];
                 if (dot >= 0)
                 {
                     channel = channelPart[..dot];
@@ -185,14 +185,14 @@ public sealed class ReleaseVersion : IComparable<ReleaseVersion>
 
                 // Both build parts are capped at ushort.MaxValue so that CommitPrefix can pack
                 // them into one 32-bit value.
-                if (!TryParseNumber(buildPart, ushort.MaxValue, out var pack) ||
-                    !TryParseNumber(shaPart, ushort.MaxValue, out var runtime))
+                if (!TryParseNumber(highPart, ushort.MaxValue, out var high) ||
+                    !TryParseNumber(lowPart, ushort.MaxValue, out var low))
                 {
                     return false;
                 }
 
-                buildHigh = pack;
-                buildLow = runtime;
+                buildHigh = high;
+                buildLow = low;
             }
         }
 
